@@ -54,6 +54,12 @@ namespace VoxelFPS.Launcher {
         }
     }
 
+    // Имена лаунчера и его ярлыков до переименования игры.
+    public static class LauncherInfo {
+        public static readonly string[] OldLauncherFileNames = { ProductMigration.OldProduct + " Launcher.exe" };
+        public static readonly string[] OldShortcutNames = { ProductMigration.OldProduct, ProductMigration.OldProduct + " Launcher" };
+    }
+
     // Следы прежних лаунчеров: их файлы в папке установки и их ярлыки.
     public static class LauncherRename {
         public static List<string> OldLaunchers(string root) {

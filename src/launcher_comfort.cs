@@ -138,4 +138,75 @@ namespace VoxelFPS.Launcher {
             : base("проверка: пропал свет посреди замены") {
         }
     }
+
+    // ===============================================================
+    //  Пути из выпуска и журнала
+    //
+    //  Только относительные и только внутри своей папки; ответ один
+    //  и тот же на Windows и под Mono.
+    // ===============================================================
+    public static class SafePath {
+        // null — путь годен, иначе — почему нет.
+        public static string Check(string rel) {
+            if (string.IsNullOrEmpty(rel)) {
+                return "пустой путь";
+            }
+            if (rel[0] == '/' || rel[0] == '\\') {
+                return "путь от корня";
+            }
+            if (rel.IndexOf(':') >= 0) {
+                return "диск или «:» в пути";
+            }
+            foreach (string part in rel.Split('/', '\\')) {
+                if (part.Length == 0 || part == "." || part == "..") {
+                    return "пустая часть, «.» или «..» в пути";
+                }
+            }
+            foreach (char c in rel) {
+                if (c < ' ' || "<>\"|?*".IndexOf(c) >= 0) {
+                    return "недопустимый знак в пути";
+                }
+            }
+            return null;
+        }
+
+        public static string Combine(string dir, string rel) {
+            string why = Check(rel);
+            if (why != null) {
+                throw new ArgumentException("путь «" + rel + "»: " + why);
+            }
+            return Path.Combine(dir, rel.Replace('\\', Path.DirectorySeparatorChar)
+                .Replace('/', Path.DirectorySeparatorChar));
+        }
+    }
+
+    // ===============================================================
+    //  sha256 файлов: 64 строчные шестнадцатеричные цифры
+    // ===============================================================
+    public static class Hash {
+        public static string File(string path) {
+            // Shared for reading, so the running launcher can hash its own exe.
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024))
+            using (SHA256 sha = SHA256.Create()) {
+                StringBuilder b = new StringBuilder(64);
+                foreach (byte x in sha.ComputeHash(fs)) {
+                    b.Append(x.ToString("x2", CultureInfo.InvariantCulture));
+                }
+                return b.ToString();
+            }
+        }
+
+        // Хэши сравниваются побайтно, поэтому заглавные буквы не годятся.
+        public static bool IsSha256(string s) {
+            if (s == null || s.Length != 64) {
+                return false;
+            }
+            foreach (char c in s) {
+                if (!(c >= '0' && c <= '9') && !(c >= 'a' && c <= 'f')) {
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
 }
