@@ -77,8 +77,10 @@ namespace Launcher.Tests {
                 Assert.True(Directory.Exists(Path.Combine(company, product)));
                 Assert.False(Directory.Exists(Path.Combine(company, "VoxelFPS")));
 
+                using (var k = Registry.CurrentUser.OpenSubKey(oldKey, true)) k.SetValue("volume", 9);
                 report = ProductMigration.Run(new RegistryPrefs(), company, product);
                 Assert.Contains("уже есть — не трогаю", report);
+                using (var k = Registry.CurrentUser.OpenSubKey(newKey)) Assert.Equal(7, k.GetValue("volume"));
                 Assert.Contains("данные " + product + " уже есть", report);
             } finally {
                 Registry.CurrentUser.DeleteSubKeyTree(oldKey, false);

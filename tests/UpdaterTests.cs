@@ -6,7 +6,7 @@ namespace Launcher.Tests {
     // Updater.Run against the stand-in update server, as Flow calls it.
     public class UpdaterTests {
         [Fact]
-        public void NewReleaseDownloadsOnlyTheChangedFileRemovesTheDroppedOneAndMovesTheRenamedOne() {
+        public void NewReleaseDownloadsOnlyTheChangedFileRemovesTheDroppedOneAndReusesKnownBytes() {
             using (var r = new Release()) {
                 r.Put("a.dat", Release.Random(3000, 1));
                 r.Put("b.dat", Release.Random(4000, 2));
@@ -16,11 +16,14 @@ namespace Launcher.Tests {
                 r.Put("a.dat", Release.Random(3000, 4));
                 File.Delete(Path.Combine(r.Dir, "windows", "b.dat"));
                 File.Move(Path.Combine(r.Dir, "windows", "c.dat"), Path.Combine(r.Dir, "windows", "c.dat.renamed"));
+                r.Put("copy.exe", File.ReadAllBytes(Release.Bin("Warhold.exe")));
                 var u = r.Updater();
                 var result = u.Run(new ConsoleView(), null);
                 Assert.Equal(UpdateOutcome.Updated, result.Outcome);
                 Assert.Equal(3000, result.Downloaded);
                 Assert.Equal(1, u.Moved);
+                Assert.Equal(1, u.Copied);
+                Assert.Equal(File.ReadAllBytes(r.Game("Warhold.exe")), File.ReadAllBytes(r.Game("copy.exe")));
                 Assert.Equal(Release.Random(3000, 4), File.ReadAllBytes(r.Game("a.dat")));
                 Assert.False(File.Exists(r.Game("b.dat")));
                 Assert.False(File.Exists(r.Game("c.dat")));
