@@ -120,55 +120,41 @@ public sealed class UpdateServer : IDisposable {
         }
     }
 
-    // The file now standing under a hash; the folder is scanned again when the hash is not known yet.
+    // The file now standing under a hash; the folder is read again when the hash is not known yet.
     string Find(string sha) {
-        lock (bySha) {
-            string file;
-            if (!bySha.TryGetValue(sha, out file)) Scan();
-            return bySha.TryGetValue(sha, out file) && File.Exists(file) ? file : null;
-        }
-    }
-
-    // Hashes every file of the release; returns the game's files as (path, sha, size) and the launcher's.
-    List<string[]> Scan() {
-        var found = new List<string[]>();
-        string game = Path.Combine(root, "windows");
-        var files = new List<string>(Directory.Exists(game) ? Directory.GetFiles(game, "*", SearchOption.AllDirectories) : new string[0]);
-        files.Sort(StringComparer.Ordinal);
-        string launcher = Path.Combine(root, LauncherName);
-        if (File.Exists(launcher)) files.Add(launcher);
-        foreach (string file in files) {
-            string sha = Sha256(file);
-            lock (bySha) bySha[sha] = file;
-            string rel = file == launcher ? LauncherName : file.Substring(game.Length + 1).Replace('\\', '/');
-            found.Add(new[] { rel, sha, new FileInfo(file).Length.ToString(CultureInfo.InvariantCulture), file == launcher ? "launcher" : "" });
-        }
-        return found;
+        string file;
+        lock (bySha) if (bySha.TryGetValue(sha, out file)) return File.Exists(file) ? file : null;
+        Manifest();
+        lock (bySha) return bySha.TryGetValue(sha, out file) ? file : null;
     }
 
     public string Manifest() {
+        string game = Path.Combine(root, "windows"), launcher = Path.Combine(root, LauncherName);
+        var files = new List<string>(Directory.Exists(game) ? Directory.GetFiles(game, "*", SearchOption.AllDirectories) : new string[0]);
+        files.Sort(StringComparer.Ordinal);
         var b = new StringBuilder();
         b.Append("{\"version\": ").Append(Quote(Version)).Append(", \"build\": ").Append(Quote(Build))
          .Append(", \"launcher_version\": ").Append(LauncherVersion);
-        var files = new StringBuilder();
-        foreach (string[] f in Scan()) {
-            string entry = "{\"path\": " + Quote(f[0]) + ", \"sha256\": \"" + f[1] + "\", \"size\": " + f[2] + "}";
-            if (f[3] == "launcher") b.Append(", \"launcher\": ").Append(entry);
-            else files.Append(files.Length > 0 ? ",\n" : "\n").Append(entry);
-        }
-        b.Append(",\n\"platforms\": {\"windows\": {\"exe\": ").Append(Quote(Exe)).Append(", \"files\": [")
-         .Append(files).Append("\n]}}}\n");
+        if (File.Exists(launcher)) b.Append(", \"launcher\": ").Append(Entry(launcher, LauncherName));
+        b.Append(",\n\"platforms\": {\"windows\": {\"exe\": ").Append(Quote(Exe)).Append(", \"files\": [");
+        for (int i = 0; i < files.Count; i++)
+            b.Append(i > 0 ? ",\n" : "\n").Append(Entry(files[i], files[i].Substring(game.Length + 1).Replace('\\', '/')));
+        b.Append("\n]}}}\n");
         return b.ToString();
+    }
+
+    // Hashes a file, notes it under its hash for /files/, and returns its manifest entry.
+    string Entry(string file, string rel) {
+        string sha;
+        using (var fs = File.OpenRead(file))
+        using (var h = SHA256.Create())
+            sha = BitConverter.ToString(h.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+        lock (bySha) bySha[sha] = file;
+        return "{\"path\": " + Quote(rel) + ", \"sha256\": \"" + sha + "\", \"size\": " + new FileInfo(file).Length + "}";
     }
 
     static string Quote(string s) {
         return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-    }
-
-    static string Sha256(string file) {
-        using (var fs = File.OpenRead(file))
-        using (var sha = SHA256.Create())
-            return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
     }
 
     // "BSIG", block size (int32), length (int64), then for each block its weak sum
