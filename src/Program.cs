@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -334,14 +335,15 @@ namespace VoxelFPS.Launcher {
 
         /// <summary>
         /// Arguments with spaces, tabs or quotes, and empty ones, are wrapped in quotes, with inner
-        /// quotes written as \". For example, C:\My Games becomes "C:\My Games".
+        /// quotes written as \" and the backslashes before a quote or at the end doubled. For
+        /// example, C:\My Games\ becomes "C:\My Games\\".
         /// </summary>
         static string Join(List<string> args) {
             var b = new StringBuilder();
             foreach (var a in args) {
                 if (b.Length > 0) b.Append(' ');
                 if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) b.Append(a);
-                else b.Append('"').Append(a.Replace("\"", "\\\"")).Append('"');
+                else b.Append('"').Append(Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1")).Append('"');
             }
             return b.ToString();
         }
