@@ -123,7 +123,10 @@ namespace VoxelFPS.Launcher
             try
             {
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
-                    return s == null ? null : new Bitmap(Image.FromStream(s));
+                {
+                    if (s == null) return null;
+                    using (Image decoded = Image.FromStream(s)) return new Bitmap(decoded);
+                }
             }
             catch (Exception) { return null; }
         }
