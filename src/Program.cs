@@ -89,7 +89,7 @@ namespace VoxelFPS.Launcher {
         readonly Options o;
         readonly IFlowView view;
         readonly string logPath;
-        public Updater U;
+        public Updater Updater;
         public UpdateResult Result;
         public string Self;
         public string Installed;
@@ -132,10 +132,10 @@ namespace VoxelFPS.Launcher {
                     Log("убран прежний лаунчер: " + old);
                 }
             }
-            U = new Updater(o.Root, o.Url, "windows") { Log = this.Log };
+            Updater = new Updater(o.Root, o.Url, "windows") { Log = this.Log };
             view.Status("Проверяю обновления…");
             string error;
-            var manifest = U.FetchManifest(out error);
+            var manifest = Updater.FetchManifest(out error);
             if (manifest == null) Log("выпуск не получен: " + error);
             else Log("выпуск " + manifest.Build + " (игра " + manifest.Version + ", протокол " + manifest.Protocol +
                      ", лаунчер v" + manifest.LauncherVersion + ")");
@@ -145,7 +145,7 @@ namespace VoxelFPS.Launcher {
                 Updater.LauncherOutdated(Installed, manifest)) {
                 view.Status("Обновляю лаунчер…");
                 string why;
-                var fresh = U.FetchLauncher(manifest, view, out why);
+                var fresh = Updater.FetchLauncher(manifest, view, out why);
                 if (fresh != null) {
                     try {
                         Updater.SwapLauncher(Installed, fresh);
@@ -161,7 +161,7 @@ namespace VoxelFPS.Launcher {
                 } else Log("новый лаунчер не скачан: " + why);
             }
             // The fetch error is passed on only when no manifest came back.
-            Result = U.Run(view, manifest, manifest == null ? error : null);
+            Result = Updater.Run(view, manifest, manifest == null ? error : null);
             Log("итог: " + Result);
             switch (Result.Outcome) {
                 case UpdateOutcome.Updated:

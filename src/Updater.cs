@@ -256,26 +256,26 @@ namespace VoxelFPS.Launcher {
             List<ManifestFile> yet = new List<ManifestFile>();
             foreach (ManifestFile f in need)
             {
-                string have1 = Staged(f.Sha256);
-                if (File.Exists(have1))
+                string staged = Staged(f.Sha256);
+                if (File.Exists(staged))
                 {
                     // A staged file is reused only if both its size and its sha256 still match.
-                    if (new FileInfo(have1).Length == f.Size && Hash.File(have1) == f.Sha256) continue;
-                    Disk.Delete(have1);
+                    if (new FileInfo(staged).Length == f.Size && Hash.File(staged) == f.Sha256) continue;
+                    Disk.Delete(staged);
                 }
                 string from;
                 if (have.TryGetValue(f.Sha256, out from))
                 {
                     // The copy goes to .part and is hashed before the rename. A file that changed
                     // after Current hashed it is caught here and downloaded instead.
-                    File.Copy(from, have1 + ".part", true);
-                    if (Hash.File(have1 + ".part") == f.Sha256)
+                    File.Copy(from, staged + ".part", true);
+                    if (Hash.File(staged + ".part") == f.Sha256)
                     {
-                        Disk.Move(have1 + ".part", have1);
+                        Disk.Move(staged + ".part", staged);
                         Copied++;
                         continue;
                     }
-                    Disk.Delete(have1 + ".part");
+                    Disk.Delete(staged + ".part");
                 }
                 yet.Add(f);
             }
@@ -1008,15 +1008,15 @@ namespace VoxelFPS.Launcher {
         // Подменить свой exe: текущий — в .old, новый — на его место; при сбое — вернуть как было.
         public static void SwapLauncher(string self, string fresh)
         {
-            string lab = self + ".old";
+            string backup = self + ".old";
             // The old copy is cleared first because File.Move fails when the destination exists.
             // On Windows a running exe can be renamed but not overwritten.
-            Disk.Delete(lab);
-            File.Move(self, lab);
+            Disk.Delete(backup);
+            File.Move(self, backup);
             // If the new file cannot take its place, the current exe is put back and the error is
             // rethrown.
             try { File.Move(fresh, self); }
-            catch (Exception) { File.Move(lab, self); throw; }
+            catch (Exception) { File.Move(backup, self); throw; }
         }
 
         public static void CleanupLauncher(string self) { Disk.Delete(self + ".old"); }
