@@ -76,7 +76,7 @@ namespace VoxelFPS.Launcher
             {
                 head = new Label
                 {
-                    Text = "Warhold".ToUpperInvariant(), Font = new Font("Segoe UI Black", 18f),
+                    Text = "WARHOLD", Font = new Font("Segoe UI Black", 18f),
                     ForeColor = Fore, AutoSize = true, Location = new Point(20, 14),
                 };
             }

@@ -244,7 +244,7 @@ namespace VoxelFPS.Launcher {
                 }
                 // Shortcuts are made once per folder; the marker file records this. Deleting the
                 // marker recreates them on the next run.
-                var marker = Path.Combine(o.Root, "shortcuts-" + "Warhold".ToLowerInvariant() + ".txt");
+                var marker = Path.Combine(o.Root, "shortcuts-warhold.txt");
                 if (!File.Exists(marker)) {
                     RemoveOldShortcuts();
                     // ",0" selects the first icon inside the installed exe.
@@ -312,7 +312,7 @@ namespace VoxelFPS.Launcher {
                 if (!Path.GetFileName(Result.GameExe).StartsWith("Warhold", StringComparison.OrdinalIgnoreCase)) return;
                 // The marker makes migration one-time and stores its report. It is written even
                 // when a step failed, so failures are not retried.
-                var marker = Path.Combine(o.Root, "migrated-" + "Warhold".ToLowerInvariant() + ".txt");
+                var marker = Path.Combine(o.Root, "migrated-warhold.txt");
                 if (File.Exists(marker)) return;
                 // LocalLow has no SpecialFolder value, so its path is built from the user profile.
                 var companyDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),

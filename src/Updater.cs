@@ -16,7 +16,7 @@ namespace VoxelFPS.Launcher {
     {
         public readonly string Root;          // папка лаунчера (там его exe и папка данных)
         public readonly string BaseUrl;       // адрес обновлений (со слэшем на конце)
-        public readonly string Platform;      // «win-x64» / «win-x86»
+        public readonly string Platform;      // «windows»
 
         public string GameDir { get { return Path.Combine(Root, "game"); } }                   // root\game — установленная игра
         public string UpdateDir { get { return Path.Combine(Root, "update"); } }               // root\update — скачанное и подготовленное обновление
@@ -63,9 +63,8 @@ namespace VoxelFPS.Launcher {
             Uri u;
             if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out u))
                 throw new ArgumentException("адрес обновлений «" + baseUrl + "» — не адрес");
-            bool loopback = u.IsLoopback;
             // Plain http is accepted only for a loopback host.
-            if (u.Scheme != "https" && !(u.Scheme == "http" && loopback))
+            if (u.Scheme != "https" && !(u.Scheme == "http" && u.IsLoopback))
                 throw new ArgumentException("адрес обновлений — только https " +
                     "(http — только для проверок на этом компьютере)");
             BaseUrl = baseUrl;
@@ -960,7 +959,6 @@ namespace VoxelFPS.Launcher {
         // Убрать из update отложенное старое и подготовленные файлы; недокачанные .part остаются.
         private void CleanUpdateDir()
         {
-            // null
             if (!Directory.Exists(UpdateDir) || File.Exists(JournalPath)) return;  // журнал жив — всё нужно для доведения замены
             try { if (Directory.Exists(OldDir)) Directory.Delete(OldDir, true); }
             catch (Exception e) { Say("не удалось убрать update/old: " + e.Message); }
