@@ -57,7 +57,7 @@ namespace Dralarel.Sync {
             for (int i = 0; i < known.Length; i++) {
                 known[i] = -1;
                 // A shorter last block is left to download.
-                if (Math.Min(n, sig.Length - (long)i * n) < n) continue;
+                if (sig.Length - (long)i * n < n) continue;
                 List<int> list;
                 if (!byWeak.TryGetValue(sig.Weak[i], out list)) byWeak[sig.Weak[i]] = list = new List<int>();
                 list.Add(i);
